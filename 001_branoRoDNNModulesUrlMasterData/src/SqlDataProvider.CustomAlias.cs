@@ -44,7 +44,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             string spName = this.GetFullyQualifiedName(TabRedirectInfoSql.GetSpName(tabRedirect));
 
             // Do the guts of the save
-            SqlParameter[] parms = TabRedirectInfoSql.GetSaveSQLParameters(tabRedirect);
+            var parms = TabRedirectInfoSql.GetSaveSQLParameters(tabRedirect);
             Dictionary<string, string> outputParms = TabRedirectInfoSql.GetOutputParameterNames(tabRedirect);
 
             // Output parameter values, mapped by TabRedirectInfoSql, are written back onto the
