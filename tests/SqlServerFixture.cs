@@ -1,0 +1,59 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// <summary>
+/// Starts the SQL Server stand-in on a free port with a new database file, points the
+/// SiteSqlServer connection string at it, and stops it at the end.
+/// </summary>
+public class SqlServerFixture : IDisposable
+{
+    readonly Process _server;
+    public readonly string DatabaseFile = Path.Combine(Path.GetTempPath(), "dnn-tests-" + Guid.NewGuid().ToString("N") + ".db");
+    public readonly int Port;
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+
+    public SqlServerFixture()
+    {
+        string dll = Path.Combine(Root, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll");
+        if (!File.Exists(dll))
+            Run("dotnet", "build \"" + Path.Combine(Root, "stubs/SqlServer/SqlServer.csproj") + "\"");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        _server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + Port + " --database \"" + DatabaseFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        if (_server.StandardOutput.ReadLine() == null)
+            throw new InvalidOperationException("The SQL Server stand-in did not start");
+
+        // The configuration is read only once loaded; the test run lifts that for its own connection string.
+        ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["SiteSqlServer"];
+        (typeof(ConfigurationElement).GetField("readOnly", BindingFlags.NonPublic | BindingFlags.Instance)
+            ?? typeof(ConfigurationElement).GetField("_bReadOnly", BindingFlags.NonPublic | BindingFlags.Instance)).SetValue(settings, false);
+        settings.ConnectionString = Regex.Replace(settings.ConnectionString, @"127\.0\.0\.1,\d+", "127.0.0.1," + Port);
+    }
+
+    static void Run(string file, string args)
+    {
+        using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
+            p.WaitForExit();
+    }
+
+    public void Dispose()
+    {
+        _server.Kill();
+        _server.WaitForExit();
+        File.Delete(DatabaseFile);
+    }
+}
+
+[CollectionDefinition("database")]
+public class DatabaseCollection : ICollectionFixture<SqlServerFixture>
+{
+}
