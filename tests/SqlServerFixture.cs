@@ -1,5 +1,8 @@
 using System;
 using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using Microsoft.ApplicationBlocks.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -37,6 +40,18 @@ public class SqlServerFixture : IDisposable
         (typeof(ConfigurationElement).GetField("readOnly", BindingFlags.NonPublic | BindingFlags.Instance)
             ?? typeof(ConfigurationElement).GetField("_bReadOnly", BindingFlags.NonPublic | BindingFlags.Instance)).SetValue(settings, false);
         settings.ConnectionString = Regex.Replace(settings.ConnectionString, @"127\.0\.0\.1,\d+", "127.0.0.1," + Port);
+
+        DotNetNuke.Data.DataProvider.Instance().InstallCoreSchema();
+        DotNetNuke.Data.DataProvider.Instance().ExecuteScript(File.ReadAllText(Path.Combine(Root, "001_branoRoDNNModulesUrlMasterData/src/Providers/DataProviders/SqlDataProvider/01.00.00.SqlDataProvider")));
+    }
+
+    /// <summary>Runs SQL with the values bound as @p0, @p1, ...; owner and qualifier tokens are replaced.</summary>
+    public static void Exec(string sql, params object[] values)
+    {
+        var parms = new SqlParameter[values.Length];
+        for (int i = 0; i < values.Length; i++)
+            parms[i] = new SqlParameter("@p" + i, values[i] ?? DBNull.Value);
+        SqlHelper.ExecuteNonQuery(DotNetNuke.Common.Utilities.Config.GetConnectionString(), CommandType.Text, sql.Replace("{databaseOwner}", "dbo.").Replace("{objectQualifier}", ""), parms);
     }
 
     static void Run(string file, string args)

@@ -28,6 +28,13 @@ namespace DotNetNuke.Data
             return SqlHelper.ExecuteReader(ConnectionString, CommandType.Text, ReplaceTokens(sql));
         }
 
+        /// <summary>Installs the host's core tables.</summary>
+        public void InstallCoreSchema()
+        {
+            using (System.IO.StreamReader reader = new System.IO.StreamReader(typeof(DataProvider).Assembly.GetManifestResourceStream("DotNetNuke.Core.SqlDataProvider")))
+                ExecuteScript(reader.ReadToEnd());
+        }
+
         /// <summary>Runs a script batch by batch; batches are split on lines that hold only GO.</summary>
         public void ExecuteScript(string script)
         {
