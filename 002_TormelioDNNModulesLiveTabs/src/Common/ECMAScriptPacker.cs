@@ -21,11 +21,12 @@ namespace Tormelio.DNN.Modules.LiveTabs.Common
         }
 
         /// <summary>
-        /// A script that does not parse is returned as it is.
+        /// The packed script keeps its closing semicolon, so packed scripts can follow one another;
+        /// a script that does not parse is returned as it is.
         /// </summary>
         public string Pack(string script)
         {
-            UglifyResult result = Uglify.Js(script);
+            UglifyResult result = Uglify.Js(script, new NUglify.JavaScript.CodeSettings { TermSemicolons = true });
             return result.HasErrors ? script : result.Code;
         }
     }

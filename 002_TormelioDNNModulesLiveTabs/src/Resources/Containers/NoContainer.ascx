@@ -1,0 +1,2 @@
+<%@ Control Language="C#" %>
+<div class="LiveTabsContainer" id="ContentPane" runat="server"></div>

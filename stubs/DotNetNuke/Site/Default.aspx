@@ -1,0 +1,14 @@
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="DotNetNuke.Site.DefaultPage" %>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+    <title>Example portal</title>
+    <script src="js/jquery.min.js" type="text/javascript"></script>
+    <script src="js/jquery-ui.min.js" type="text/javascript"></script>
+</head>
+<body>
+    <form id="Form" runat="server">
+        <div id="ContentPane" runat="server"></div>
+    </form>
+</body>
+</html>
