@@ -1,14 +1,13 @@
 #!/usr/bin/env bash
 # Builds, starts the SQL Server stand-in and the web server stand-in with the example site, and
-# prints the site's address. The database lives in stubs/DotNetNuke/Site/App_Data/site.db; delete it
+# prints the site's address. The site's web.config points at the SQL stand-in on 127.0.0.1,1433. The database lives in stubs/DotNetNuke/Site/App_Data/site.db; delete it
 # to start over. Stop with Ctrl+C.
 set -euo pipefail
 cd "$(dirname "$0")"
-SQL_PORT=${SQL_PORT:-1433}
 WEB_PORT=${WEB_PORT:-8080}
 dotnet build DNNModules.slnx
 site=stubs/DotNetNuke/Site
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port "$SQL_PORT" --database "$site/App_Data/site.db" &
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port 1433 --database "$site/App_Data/site.db" &
 sql=$!
 trap 'kill $sql 2>/dev/null' EXIT
 sleep 2

@@ -22,18 +22,20 @@ public class SqlServerFixture : IDisposable
     public readonly int Port;
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
 
-    public SqlServerFixture()
+    public SqlServerFixture() : this(true) { }
+
+    /// <summary>With install, the test process itself uses the database: its schemas are installed.</summary>
+    protected SqlServerFixture(bool install)
     {
         string dll = Path.Combine(Root, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll");
         if (!File.Exists(dll))
             Run("dotnet", "build \"" + Path.Combine(Root, "stubs/SqlServer/SqlServer.csproj") + "\"");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        Port = FreePort();
         _server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + Port + " --database \"" + DatabaseFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
         if (_server.StandardOutput.ReadLine() == null)
             throw new InvalidOperationException("The SQL Server stand-in did not start");
+        if (!install)
+            return;
 
         // The configuration is read only once loaded; the test run lifts that for its own connection string.
         ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["SiteSqlServer"];
@@ -43,6 +45,15 @@ public class SqlServerFixture : IDisposable
 
         DotNetNuke.Data.DataProvider.Instance().InstallCoreSchema();
         DotNetNuke.Data.DataProvider.Instance().ExecuteScript(File.ReadAllText(Path.Combine(Root, "001_branoRoDNNModulesUrlMasterData/src/Providers/DataProviders/SqlDataProvider/01.00.00.SqlDataProvider")));
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     /// <summary>Runs SQL with the values bound as @p0, @p1, ...; owner and qualifier tokens are replaced.</summary>
@@ -60,7 +71,7 @@ public class SqlServerFixture : IDisposable
             p.WaitForExit();
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         _server.Kill();
         _server.WaitForExit();
