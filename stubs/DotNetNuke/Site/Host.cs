@@ -2,7 +2,9 @@
 // schema, both modules' scripts and the seed. Each request gets its portal settings from the alias
 // it came in on and its user from the sign-in stand-in (?user=NAME, kept in a cookie; none is
 // anonymous). Default.aspx?tabid=N renders the page's modules into their pane with their action
-// menus; &mid=M&ctl=KEY loads the module's control registered for KEY instead.
+// menus; &mid=M&ctl=KEY loads the module's control registered for KEY instead, or one of the host's
+// module screens (Module: settings, ExportModule, ImportModule); &ctl=SearchIndex lists what the
+// search indexer gets from the portal's searchable modules.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -67,6 +69,11 @@ namespace DotNetNuke.Site
 
             int moduleId;
             string key = Request.QueryString["ctl"];
+            if (key == "SearchIndex")
+            {
+                ShowSearchIndex(settings);
+                return;
+            }
             if (!string.IsNullOrEmpty(key) && int.TryParse(Request.QueryString["mid"], out moduleId))
             {
                 LoadModuleControl(settings, moduleId, key);
@@ -125,13 +132,84 @@ namespace DotNetNuke.Site
             ModuleControlInfo control = module == null ? null : ModuleController.GetModuleControl(module.ModuleDefID, key);
             if (!UserInfo.Current.IsInRole("Administrators"))
                 ContentPane.Controls.Add(new LiteralControl("<div class=\"NormalRed\">Access denied.</div>"));
+            else if (key == "Module")
+                ShowModuleSettings(module);
+            else if (key == "ExportModule" || key == "ImportModule")
+                ShowExportImport(module, key == "ExportModule");
             else if (control == null)
                 ContentPane.Controls.Add(new LiteralControl("<div class=\"NormalRed\">The module has no control for " + HttpUtility.HtmlEncode(key) + ".</div>"));
             else
                 AddModule(module, control.ControlSrc, false);
         }
 
-        private void AddModule(ModuleInfo module, string controlSrc, bool withMenu)
+        /// <summary>The host's module settings screen: the module's settings control and an Update link.</summary>
+        private void ShowModuleSettings(ModuleInfo module)
+        {
+            ModuleControlInfo control = ModuleController.GetModuleControl(module.ModuleDefID, "Settings");
+            if (control == null)
+                return;
+            ModuleSettingsBase settings = (ModuleSettingsBase)AddModule(module, control.ControlSrc, false);
+            LinkButton update = new LinkButton();
+            update.ID = "cmdUpdate";
+            update.Text = "Update";
+            update.Click += delegate
+            {
+                settings.UpdateSettings();
+                Response.Redirect(Common.Globals.NavigateURL(module.TabID), true);
+            };
+            ContentPane.Controls.Add(update);
+            Load += delegate { settings.LoadSettings(); };
+        }
+
+        /// <summary>The host's export and import screens, for modules whose business controller is IPortable.</summary>
+        private void ShowExportImport(ModuleInfo module, bool export)
+        {
+            IPortable controller = BusinessController(module) as IPortable;
+            if (controller == null)
+                return;
+            TextBox content = new TextBox();
+            content.ID = "txtContent";
+            content.TextMode = TextBoxMode.MultiLine;
+            content.Rows = 20;
+            content.Columns = 100;
+            ContentPane.Controls.Add(content);
+            if (export)
+            {
+                content.Text = controller.ExportModule(module.ModuleID);
+                return;
+            }
+            Button import = new Button();
+            import.ID = "cmdImport";
+            import.Text = "Import";
+            import.Click += delegate
+            {
+                controller.ImportModule(module.ModuleID, content.Text, "01.00.00", UserInfo.Current.UserID);
+                ContentPane.Controls.Add(new LiteralControl("<div class=\"Normal\">Imported.</div>"));
+            };
+            ContentPane.Controls.Add(import);
+        }
+
+        private static object BusinessController(ModuleInfo module)
+        {
+            return string.IsNullOrEmpty(module.BusinessControllerClass) ? null : Activator.CreateInstance(Type.GetType(module.BusinessControllerClass, true));
+        }
+
+        /// <summary>What the search indexer gets from each searchable module of the portal.</summary>
+        private void ShowSearchIndex(PortalSettings settings)
+        {
+            StringBuilder sb = new StringBuilder("<table class=\"SearchIndex\"><tr><th>Module</th><th>Title</th><th>Description</th><th>Key</th><th>Link</th></tr>");
+            foreach (ModuleInfo module in new ModuleController().GetAllTabsModules(settings.PortalId, false))
+            {
+                ISearchable controller = BusinessController(module) as ISearchable;
+                if (controller == null || module.IsDeleted)
+                    continue;
+                foreach (Services.Search.SearchItemInfo item in controller.GetSearchItems(module))
+                    sb.Append("<tr><td>" + module.ModuleID + "</td><td>" + HttpUtility.HtmlEncode(item.Title) + "</td><td>" + HttpUtility.HtmlEncode(item.Description) + "</td><td>" + item.SearchKey + "</td><td>" + HttpUtility.HtmlEncode(Common.Globals.NavigateURL(module.TabID) + "&" + item.GUID) + "</td></tr>");
+            }
+            ContentPane.Controls.Add(new LiteralControl(sb.Append("</table>").ToString()));
+        }
+
+        private PortalModuleBase AddModule(ModuleInfo module, string controlSrc, bool withMenu)
         {
             Panel container = new Panel();
             container.CssClass = "DnnModule";
@@ -144,6 +222,7 @@ namespace DotNetNuke.Site
             container.Controls.Add(control);
             ContentPane.Controls.Add(container);
             _shown.Add(new Shown { Module = module, Container = container, Control = control, Menu = withMenu ? menu : null });
+            return control;
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -153,8 +232,18 @@ namespace DotNetNuke.Site
             foreach (Shown shown in _shown)
             {
                 shown.Container.Visible = !shown.Module.IsDeleted;
-                if (shown.Menu != null && shown.Container.Visible && shown.Control is IActionable)
-                    shown.Menu.Controls.Add(new LiteralControl(RenderActions(((IActionable)shown.Control).ModuleActions)));
+                if (shown.Menu == null || !shown.Container.Visible)
+                    continue;
+                ModuleActionCollection actions = shown.Control is IActionable ? ((IActionable)shown.Control).ModuleActions : new ModuleActionCollection();
+                // The host's own entries, as DNN adds them to every module's menu.
+                int moduleId = shown.Module.ModuleID, tabId = shown.Module.TabID;
+                actions.Add(-1, "Settings", "", "", "", Common.Globals.NavigateURL(tabId, "Module", "mid=" + moduleId), false, SecurityAccessLevel.Admin, true, false);
+                if (BusinessController(shown.Module) is IPortable)
+                {
+                    actions.Add(-1, "Export Content", "", "", "", Common.Globals.NavigateURL(tabId, "ExportModule", "mid=" + moduleId), false, SecurityAccessLevel.Admin, true, false);
+                    actions.Add(-1, "Import Content", "", "", "", Common.Globals.NavigateURL(tabId, "ImportModule", "mid=" + moduleId), false, SecurityAccessLevel.Admin, true, false);
+                }
+                shown.Menu.Controls.Add(new LiteralControl(RenderActions(actions)));
             }
         }
 
