@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
-/// Starts the SQL Server stand-in on a free port with a new database file, points the
+/// Starts the SQL Server stand-in (built with the solution) on a free port with a new database file, points the
 /// SiteSqlServer connection string at it, and stops it at the end.
 /// </summary>
 public class SqlServerFixture : IDisposable
@@ -28,8 +28,6 @@ public class SqlServerFixture : IDisposable
     protected SqlServerFixture(bool install)
     {
         string dll = Path.Combine(Root, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll");
-        if (!File.Exists(dll))
-            Run("dotnet", "build \"" + Path.Combine(Root, "stubs/SqlServer/SqlServer.csproj") + "\"");
         Port = FreePort();
         _server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + Port + " --database \"" + DatabaseFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
         if (_server.StandardOutput.ReadLine() == null)
@@ -63,12 +61,6 @@ public class SqlServerFixture : IDisposable
         for (int i = 0; i < values.Length; i++)
             parms[i] = new SqlParameter("@p" + i, values[i] ?? DBNull.Value);
         SqlHelper.ExecuteNonQuery(DotNetNuke.Common.Utilities.Config.GetConnectionString(), CommandType.Text, sql.Replace("{databaseOwner}", "dbo.").Replace("{objectQualifier}", ""), parms);
-    }
-
-    static void Run(string file, string args)
-    {
-        using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
-            p.WaitForExit();
     }
 
     public virtual void Dispose()
