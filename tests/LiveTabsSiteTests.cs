@@ -132,24 +132,22 @@ public class LiveTabsSiteTests
         Assert.Contains("Product: Live Tabs | DevBuild Edition", menu.Html);
         Assert.Contains("alt=\"Request Activation Key\"", menu.Html);
 
-        SiteFixture.Page request = _site.PostBack(menu, SiteFixture.Name(menu, "bRequestKey") + ".x", "1", SiteFixture.Name(menu, "bRequestKey") + ".y", "1");
-        string email = SiteFixture.Name(request, "tbEmail"), submit = SiteFixture.Name(request, "bRequestKeySubmit");
-        Assert.Contains("Please enter a valid email address.", _site.PostBack(request, email, "not-an-email", submit + ".x", "1", submit + ".y", "1").Html);
-        Assert.Contains("Localhost domain names cannot be activated.", _site.PostBack(request, email, "buyer@example.com", submit + ".x", "1", submit + ".y", "1").Html);
-        SiteFixture.Page byAddress = _site.Get("tabid=1&mid=10&ctl=License&user=host", "127.0.0.1");
-        byAddress = _site.PostBack(byAddress, SiteFixture.Name(byAddress, "bRequestKey") + ".x", "1", SiteFixture.Name(byAddress, "bRequestKey") + ".y", "1");
-        Assert.Contains("We were unable to locate a valid license", _site.PostBack(byAddress, email, "buyer@example.com", submit + ".x", "1", submit + ".y", "1").Html);
-        string cancel = SiteFixture.Name(request, "bRequestKeyCancel");
-        Assert.Contains("alt=\"Purchase License\"", _site.PostBack(request, cancel + ".x", "1", cancel + ".y", "1").Html);
+        SiteFixture.Page request = _site.Click(menu, "bRequestKey");
+        string email = SiteFixture.Name(request, "tbEmail");
+        Assert.Contains("Please enter a valid email address.", _site.Click(request, "bRequestKeySubmit", email, "not-an-email").Html);
+        Assert.Contains("Localhost domain names cannot be activated.", _site.Click(request, "bRequestKeySubmit", email, "buyer@example.com").Html);
+        SiteFixture.Page byAddress = _site.Click(_site.Get("tabid=1&mid=10&ctl=License&user=host", "127.0.0.1"), "bRequestKey");
+        Assert.Contains("We were unable to locate a valid license", _site.Click(byAddress, "bRequestKeySubmit", email, "buyer@example.com").Html);
+        Assert.Contains("alt=\"Purchase License\"", _site.Click(request, "bRequestKeyCancel").Html);
 
-        SiteFixture.Page apply = _site.PostBack(menu, SiteFixture.Name(menu, "bApplyKey") + ".x", "1", SiteFixture.Name(menu, "bApplyKey") + ".y", "1");
-        string key = SiteFixture.Name(apply, "tbActivationKey"), applySubmit = SiteFixture.Name(apply, "bApplyKeySubmit");
-        Assert.Contains("Invalid Activation Key", _site.PostBack(apply, key, "SHORT", applySubmit + ".x", "1", applySubmit + ".y", "1").Html);
-        string refused = _site.PostBack(apply, key, "ABCD-EFGH-IJKL-MNOP-QRST-UVWX-YZ01-2345", applySubmit + ".x", "1", applySubmit + ".y", "1").Html;
+        SiteFixture.Page apply = _site.Click(menu, "bApplyKey");
+        string key = SiteFixture.Name(apply, "tbActivationKey");
+        Assert.Contains("Invalid Activation Key", _site.Click(apply, "bApplyKeySubmit", key, "SHORT").Html);
+        string refused = _site.Click(apply, "bApplyKeySubmit", key, "ABCD-EFGH-IJKL-MNOP-QRST-UVWX-YZ01-2345").Html;
         Assert.Contains("Invalid Activation Key", refused);
         Assert.DoesNotContain("successfully activated", refused);
 
-        SiteFixture.Page purchase = _site.PostBack(menu, SiteFixture.Name(menu, "bPurchaseKey") + ".x", "1", SiteFixture.Name(menu, "bPurchaseKey") + ".y", "1");
+        SiteFixture.Page purchase = _site.Click(menu, "bPurchaseKey");
         Assert.Equal(HttpStatusCode.Found, purchase.Status);
         Assert.Equal("http://store.example/store.aspx?addcart=00000000-0000-0000-0000-000000000000", purchase.Location);
     }

@@ -63,6 +63,13 @@ public class SiteFixture : SqlServerFixture
         return Send(new HttpRequestMessage(HttpMethod.Post, page.Url) { Content = new FormUrlEncodedContent(values) }, null);
     }
 
+    /// <summary>Clicks an image button: posts the page back with the button's click position.</summary>
+    public Page Click(Page page, string id, params string[] fields)
+    {
+        string name = Name(page, id);
+        return PostBack(page, fields.Concat(new[] { name + ".x", "1", name + ".y", "1" }).ToArray());
+    }
+
     /// <summary>The form name of the control whose name ends with the id, e.g. ctr10$bApplyKey.</summary>
     public static string Name(Page page, string id)
     {
