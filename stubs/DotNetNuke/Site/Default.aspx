@@ -1,4 +1,5 @@
 <%@ Page Language="C#" AutoEventWireup="false" Inherits="DotNetNuke.Site.DefaultPage" %>
+<%-- DNN's page stand-in: the modules of the page go into ContentPane. --%>
 <!DOCTYPE html>
 <html>
 <head runat="server">
