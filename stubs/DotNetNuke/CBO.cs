@@ -53,11 +53,7 @@ namespace DotNetNuke.Common.Utilities
         {
             if (objField == null || objField == DBNull.Value)
                 return true;
-            if (objField is DateTime)
-                return (DateTime)objField == DateTime.MinValue;
-            if (objField is int)
-                return (int)objField == -1;
-            return false;
+            return objField is DateTime && (DateTime)objField == DateTime.MinValue;
         }
     }
 }

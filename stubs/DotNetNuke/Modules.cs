@@ -29,7 +29,6 @@ namespace DotNetNuke.Entities.Modules
 {
     public class ModuleControlInfo
     {
-        public string ControlKey { get; set; }
         public string ControlSrc { get; set; }
         public bool SupportsPartialRendering { get; set; }
     }
@@ -49,8 +48,6 @@ namespace DotNetNuke.Entities.Modules
         public string ModuleTitle { get; set; }
         public string FriendlyName { get; set; }
         public string BusinessControllerClass { get; set; }
-        public string PaneName { get; set; }
-        public int ModuleOrder { get; set; }
         public bool IsDeleted { get; set; }
         public DateTime StartDate { get; set; }
         public DateTime EndDate { get; set; }
@@ -61,7 +58,7 @@ namespace DotNetNuke.Entities.Modules
         public ModuleInfo Clone()
         {
             ModuleInfo clone = (ModuleInfo)MemberwiseClone();
-            clone.ModuleControl = new ModuleControlInfo { ControlKey = ModuleControl.ControlKey, ControlSrc = ModuleControl.ControlSrc, SupportsPartialRendering = ModuleControl.SupportsPartialRendering };
+            clone.ModuleControl = new ModuleControlInfo { ControlSrc = ModuleControl.ControlSrc, SupportsPartialRendering = ModuleControl.SupportsPartialRendering };
             return clone;
         }
     }
@@ -77,7 +74,7 @@ namespace DotNetNuke.Entities.Modules
         {
             get
             {
-                return "SELECT m.ModuleID, tm.TabID, tm.TabModuleID, m.PortalID, m.ModuleDefID, tm.ModuleTitle, d.FriendlyName, d.BusinessControllerClass, tm.PaneName, tm.ModuleOrder, tm.IsDeleted, m.StartDate, m.EndDate, tm.ContainerSrc"
+                return "SELECT m.ModuleID, tm.TabID, tm.TabModuleID, m.PortalID, m.ModuleDefID, tm.ModuleTitle, d.FriendlyName, d.BusinessControllerClass, tm.IsDeleted, m.StartDate, m.EndDate, tm.ContainerSrc"
                     + " FROM " + Table("Modules") + " m INNER JOIN " + Table("TabModules") + " tm ON tm.ModuleID = m.ModuleID"
                     + " INNER JOIN " + Table("ModuleDefinitions") + " d ON d.ModuleDefID = m.ModuleDefID ";
             }
@@ -95,7 +92,7 @@ namespace DotNetNuke.Entities.Modules
         public static ModuleControlInfo GetModuleControl(int moduleDefId, string controlKey)
         {
             return CBO.FillObject<ModuleControlInfo>(SqlHelper.ExecuteReader(Config.GetConnectionString(), CommandType.Text,
-                "SELECT ControlKey, ControlSrc, SupportsPartialRendering FROM " + Table("ModuleControls") + " WHERE ModuleDefID = @ModuleDefID AND ControlKey = @ControlKey",
+                "SELECT ControlSrc, SupportsPartialRendering FROM " + Table("ModuleControls") + " WHERE ModuleDefID = @ModuleDefID AND ControlKey = @ControlKey",
                 new SqlParameter("@ModuleDefID", moduleDefId), new SqlParameter("@ControlKey", controlKey ?? "")), true);
         }
 
@@ -285,21 +282,13 @@ namespace DotNetNuke.Services.Search
         {
             this.Title = Title;
             this.Description = Description;
-            this.Author = Author;
-            this.PubDate = PubDate;
-            this.ModuleId = ModuleID;
             this.SearchKey = SearchKey;
-            this.Content = Content;
             this.GUID = GUID;
         }
 
         public string Title { get; set; }
         public string Description { get; set; }
-        public int Author { get; set; }
-        public DateTime PubDate { get; set; }
-        public int ModuleId { get; set; }
         public string SearchKey { get; set; }
-        public string Content { get; set; }
         public string GUID { get; set; }
     }
 

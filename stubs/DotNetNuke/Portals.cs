@@ -15,7 +15,6 @@ namespace DotNetNuke.Entities.Portals
 {
     public class PortalAliasInfo
     {
-        public int PortalAliasID { get; set; }
         public int PortalID { get; set; }
         public string HTTPAlias { get; set; }
     }
@@ -26,7 +25,6 @@ namespace DotNetNuke.Entities.Portals
         public string PortalName { get; set; }
         public Guid GUID { get; set; }
         public string HomeDirectory { get; set; }
-        public int AdminTabId { get; set; }
         public TabInfo ActiveTab { get; set; }
         public PortalAliasInfo PortalAlias { get; set; }
 
@@ -72,7 +70,6 @@ namespace DotNetNuke.Entities.Users
         }
 
         public int UserID { get; set; }
-        public int PortalID { get; set; }
         public string Username { get; set; }
         public string DisplayName { get; set; }
         public bool IsSuperUser { get; set; }
@@ -97,7 +94,6 @@ namespace DotNetNuke.Security.Roles
     public class RoleInfo
     {
         public int RoleID { get; set; }
-        public int PortalID { get; set; }
         public string RoleName { get; set; }
     }
 

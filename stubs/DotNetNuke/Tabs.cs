@@ -15,18 +15,12 @@ namespace DotNetNuke.Entities.Tabs
         public TabInfo()
         {
             TabID = -1;
-            PortalID = -1;
-            ParentId = -1;
             CultureCode = "";
         }
 
         public int TabID { get; set; }
-        public int PortalID { get; set; }
-        public int ParentId { get; set; }
         public string TabName { get; set; }
-        public bool IsDeleted { get; set; }
         public string CultureCode { get; set; }
-        public string SkinSrc { get; set; }
         public string ContainerSrc { get; set; }
 
         /// <summary>The modules on the page, as the host loads them for the active page.</summary>

@@ -59,11 +59,7 @@ namespace DotNetNuke.Services.Tokens
 {
     public enum Scope
     {
-        NoSettings = 0,
-        Configuration = 1,
-        DefaultSettings = 2,
-        SystemMessages = 3,
-        Debug = 4
+        DefaultSettings = 2
     }
 
     /// <summary>
@@ -181,7 +177,6 @@ namespace DotNetNuke.UI.UserControls
         public string Text { get; set; }
         public string HelpText { get; set; }
         public string ControlName { get; set; }
-        public string ResourceKey { get; set; }
 
         protected override void Render(HtmlTextWriter writer)
         {

@@ -23,7 +23,6 @@ namespace Tormelio.DNN.Modules.Licensing
 
         private const string TrialStartKey = "TrialStart=";
 
-        private LicenseType _edition;
         private string _licenseFile;
         private int _trialDays;
         private int _trialDaysRemaining;
@@ -31,7 +30,6 @@ namespace Tormelio.DNN.Modules.Licensing
 
         public LicenseManager(LicenseType edition, string hostGuid, string portalGuid, string portalAlias, string appId, string licenseFile, int trialDays, int validateDays)
         {
-            _edition = edition;
             _licenseFile = licenseFile;
             _trialDays = trialDays;
             _licenseInfo.Domain = portalAlias.Split('/')[0];

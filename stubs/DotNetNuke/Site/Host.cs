@@ -115,7 +115,7 @@ namespace DotNetNuke.Site
             PortalAliasInfo alias = CBO.FillObject<PortalAliasInfo>(Read("SELECT * FROM " + Table("PortalAlias") + " WHERE HTTPAlias = @HTTPAlias", new SqlParameter("@HTTPAlias", Request.Url.Authority)), true);
             if (alias == null)
                 throw new HttpException(404, "No portal has the alias " + Request.Url.Authority);
-            PortalSettings settings = CBO.FillObject<PortalSettings>(Read("SELECT PortalID AS PortalId, PortalName, GUID, AdminTabId, HomeDirectory FROM " + Table("Portals") + " WHERE PortalID = @PortalID", new SqlParameter("@PortalID", alias.PortalID)), true);
+            PortalSettings settings = CBO.FillObject<PortalSettings>(Read("SELECT PortalID AS PortalId, PortalName, GUID, HomeDirectory FROM " + Table("Portals") + " WHERE PortalID = @PortalID", new SqlParameter("@PortalID", alias.PortalID)), true);
             settings.PortalAlias = alias;
 
             int tabId;
