@@ -142,7 +142,7 @@ public class UrlMasterDataTests
         Redirect(col, 130, "/y", culture: "Default");
         Redirect(col, 130, "/z", culture: "de-DE");
         DataProvider.Instance().Save(col);
-        Exec("INSERT INTO {databaseOwner}ifty_TabRedirect (TabId, SeqNum, Url, HttpStatus, RedirectTabId) VALUES (130, 9, '/null', '301', -1)");
+        Exec("INSERT INTO {databaseOwner}ifty_TabRedirect (TabId, SeqNum, Url, HttpStatus, RedirectTabId) VALUES (@p0, @p1, @p2, @p3, @p4)", 130, 9, "/null", "301", -1);
 
         TabInfoEx tab = DataProvider.Instance().GetTab(130);
         Assert.Equal("Cultured", tab.Tab.TabName);
@@ -152,7 +152,7 @@ public class UrlMasterDataTests
     [Fact]
     public void LoadsAPortalsPagesWithAndWithoutAdminAndHostPages()
     {
-        Exec("INSERT INTO {databaseOwner}{objectQualifier}Portals (PortalID, PortalName, AdminTabId) VALUES (16, 'Sixteen', 161)");
+        Exec("INSERT INTO {databaseOwner}{objectQualifier}Portals (PortalID, PortalName, AdminTabId) VALUES (@p0, @p1, @p2)", 16, "Sixteen", 161);
         Page(160, 16, "Home", culture: "en-US");
         Page(161, 16, "Admin");
         Page(162, 16, "Site Settings", 161);
@@ -211,8 +211,11 @@ public class UrlMasterDataTests
     [Fact]
     public void FindsUsersAndTellsWhetherTheirNamesCanBeUrls()
     {
-        Exec("INSERT INTO {databaseOwner}{objectQualifier}Users (UserID, Username, DisplayName, IsSuperUser) VALUES (210, 'john smith', 'John Smith', 0), (211, 'jane', 'Jane/Doe', 0), (212, NULL, NULL, 0), (213, 'news', 'News', 0)");
-        Exec("INSERT INTO {databaseOwner}{objectQualifier}UserPortals (UserID, PortalID) VALUES (210, 21), (211, 21), (212, 21), (213, 21)");
+        foreach (object[] user in new[] { new object[] { 210, "john smith", "John Smith" }, new object[] { 211, "jane", "Jane/Doe" }, new object[] { 212, null, null }, new object[] { 213, "news", "News" } })
+        {
+            Exec("INSERT INTO {databaseOwner}{objectQualifier}Users (UserID, Username, DisplayName, IsSuperUser) VALUES (@p0, @p1, @p2, 0)", user);
+            Exec("INSERT INTO {databaseOwner}{objectQualifier}UserPortals (UserID, PortalID) VALUES (@p0, @p1)", user[0], 21);
+        }
         Page(214, 21, "news");
         var provider = DataProvider.Instance();
         Assert.Equal(210, provider.GetUserIdForDisplayName(21, "John_Smith", "_"));
