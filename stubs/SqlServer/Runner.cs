@@ -461,7 +461,6 @@ public class Runner
         DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
         bool b => b ? 1L : 0L,
         Guid g => g.ToString(),
-        decimal m => (double)m,
         _ => v,
     };
 

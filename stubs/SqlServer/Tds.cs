@@ -126,7 +126,7 @@ public class TdsWriter
                 return;
             default:
                 bool plp = BitConverter.ToUInt16(p.TypeInfo, 0) == 0xFFFF;
-                byte[] data = v == null ? null : (p.Type == 0xE7 || p.Type == 0xEF) ? Encoding.Unicode.GetBytes(Convert.ToString(v)) : v as byte[] ?? Encoding.Latin1.GetBytes(Convert.ToString(v));
+                byte[] data = v == null ? null : Encoding.Unicode.GetBytes(Convert.ToString(v));
                 if (plp) Plp(data);
                 else if (data == null) _w.Write((ushort)0xFFFF);
                 else { _w.Write((ushort)data.Length); _w.Write(data); }
@@ -328,12 +328,8 @@ public class TdsSession
         {
             case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24:
                 r.ReadByte(); break;
-            case 0x6A: case 0x6C:
-                r.ReadBytes(3); break;
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+            case 0xE7: case 0xEF:
                 r.ReadBytes(7); break;
-            case 0xA5: case 0xAD:
-                r.ReadBytes(2); break;
             default:
                 throw new NotSupportedException("Parameter type 0x" + p.Type.ToString("X2") + " is not supported");
         }
@@ -359,16 +355,6 @@ public class TdsSession
                 if (p.Type == 0x24) return new Guid(b);
                 return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(BitConverter.ToUInt32(b, 4) / 0.3);
             }
-            case 0x6A: case 0x6C:
-            {
-                byte len = r.ReadByte();
-                if (len == 0) return null;
-                byte sign = r.ReadByte();
-                byte[] b = r.ReadBytes(len - 1);
-                decimal d = (decimal)new System.Numerics.BigInteger(b.Concat(new byte[] { 0 }).ToArray());
-                for (int i = 0; i < p.TypeInfo[2]; i++) d /= 10;
-                return sign == 0 ? -d : d;
-            }
             default:
             {
                 byte[] b;
@@ -386,9 +372,7 @@ public class TdsSession
                     if (len == 0xFFFF) return null;
                     b = r.ReadBytes(len);
                 }
-                if (p.Type == 0xE7 || p.Type == 0xEF) return Encoding.Unicode.GetString(b);
-                if (p.Type == 0xA7 || p.Type == 0xAF) return Encoding.Latin1.GetString(b);
-                return b;
+                return Encoding.Unicode.GetString(b);
             }
         }
     }
