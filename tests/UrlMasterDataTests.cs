@@ -190,6 +190,7 @@ public class UrlMasterDataTests
         Page(172, 19, "Products elsewhere");
         Page(173, 18, "Contact");
         Assert.Equal(new[] { 170 }, DataProvider.Instance().SearchTabs(18, "PRODUCTS").Cast<TabInfo>().Select(t => t.TabID));
+        Assert.Empty(DataProvider.Instance().SearchTabs(18, ""));
     }
 
     [Fact]

@@ -40,7 +40,7 @@ public class Runner
         _db.CreateFunction("GETDATE", () => ToSqlite(DateTime.Now));
         _db.CreateFunction("NEWID", () => Guid.NewGuid().ToString());
         _db.CreateFunction("LEN", (string s) => s == null ? (long?)null : s.TrimEnd(' ').Length);
-        _db.CreateFunction("CHARINDEX", (string find, string s) => find == null || s == null ? (long?)null : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1);
+        _db.CreateFunction("CHARINDEX", (string find, string s) => find == null || s == null ? (long?)null : find.Length == 0 ? 0 : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1);
         using var cmd = new SqliteCommand("CREATE TABLE IF NOT EXISTS __procedures (name TEXT PRIMARY KEY, source TEXT)", _db);
         cmd.ExecuteNonQuery();
     }
