@@ -6,6 +6,7 @@
     <title>Example portal</title>
     <script src="js/jquery.min.js" type="text/javascript"></script>
     <script src="js/jquery-ui.min.js" type="text/javascript"></script>
+    <script src="jquery-ui-tabs-1.8.js" type="text/javascript"></script>
 </head>
 <body>
     <form id="Form" runat="server">
