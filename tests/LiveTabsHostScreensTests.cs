@@ -43,7 +43,8 @@ public class LiveTabsHostScreensTests
 
         XElement about = XElement.Parse(TextArea(_site.Get("tabid=5&mid=21&ctl=ExportModule&user=admin")).Replace("<![CDATA[", "").Replace("]]>", "").Replace("encoding=\"utf-16\"", ""))
             .Descendants("Tab").First(t => (string)t.Element("TabName") == "About");
-        Assert.Equal(new[] { "-2", "0", "3" }, about.Element("Permissions").Elements().Select(e => e.Value));
+        Assert.Equal(new[] { "3" }, about.Element("Permissions").Elements().Select(e => e.Value));
+        Assert.DoesNotContain(">About</a>", _site.Get("tabid=5").Html);
         Assert.Equal("true", (string)about.Element("Searchable"));
         Assert.Contains("<td>21</td><td>About</td><td>About - About summary</td>", _site.Get("tabid=1&ctl=SearchIndex").Html);
 

@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
+using System.Data.SqlClient;
 using Tormelio.DNN.Modules.LiveTabs;
 using Tormelio.DNN.Modules.LiveTabs.CSSTabs;
 using Xunit;
 
 // The rules of the layout model that View, Settings and Business rest on.
+[Collection("database")]
 public class LiveTabsModelTests
 {
     static LiveTabs Layout(params bool[] visible)
@@ -56,6 +58,13 @@ public class LiveTabsModelTests
         Assert.Equal("B", lt.SkinInfo.Template);
         lt.RemoveSkinOptions("Default", "Default");
         Assert.Empty(lt.SkinsInfoList);
+    }
+
+    [Fact]
+    public void ADatabaseErrorIsNotTakenForAnEmptyLayout()
+    {
+        // The test database has no LiveTabs table.
+        Assert.Throws<SqlException>(() => LiveTabs.GetModule(10));
     }
 
     [Fact]

@@ -37,6 +37,9 @@ public class LiveTabsSiteTests
         // The second module has only a German tab: the "fall" tab stands in, alone, with its header hidden.
         Assert.Contains("<ul id=\"LiveTabs16\" style=\"display:none;\">", html);
         Assert.Equal(new[] { "Fall back" }, TabHeaders(html, 16));
+        // Both modules track clicks.
+        Assert.Contains("jQuery('#LiveTabsWrapper10').bind('tabsshow'", html);
+        Assert.Contains("jQuery('#LiveTabsWrapper16').bind('tabsshow'", html);
 
         string german = _site.Get("tabid=1&language=de-DE").Html;
         Assert.Equal(new[] { "Welcome 1/5", "Deutsch", "Later", "Modules", "Wrapped" }, TabHeaders(german, 10));
@@ -83,6 +86,11 @@ public class LiveTabsSiteTests
         Assert.Contains("jQuery.scrollTo(\"#LiveTabsWrapper10\",3e3,{offset:{top:-150}});", linked);
 
         Assert.Contains("tabs({selected:2,", _site.Get("tabid=1", cookie: "LiveTabsWrapper10=2").Html);
+
+        // Module 22 with a tab id that repeats the module id: tab 22 is "2222".
+        SiteFixture.Page form = _site.Get("tabid=5&mid=22&ctl=ImportModule&user=admin");
+        _site.PostBack(form, "txtContent", "<LiveTabs><Tabs><Tab><TabId>2</TabId><TabName>Two</TabName><Locale>all</Locale></Tab><Tab><TabId>22</TabId><TabName>Twenty-two</TabName><Locale>all</Locale></Tab></Tabs></LiveTabs>", "cmdImport", "Import");
+        Assert.Contains("#LiveTabsWrapper22\").tabs({selected:1", _site.Get("tabid=5&LiveTabId=2222").Html);
     }
 
     [Fact]

@@ -88,7 +88,7 @@ public class UrlMasterDataTests
 
         int custom, redirect, alias, cultures, total;
         DataProvider.Instance().GetRedirectCounts(12, out custom, out redirect, out alias, out cultures, out total);
-        Assert.Equal(new[] { 2, 1, 1, 2, 3 }, new[] { custom, redirect, alias, cultures, total });
+        Assert.Equal(new[] { 1, 2, 1, 2, 3 }, new[] { custom, redirect, alias, cultures, total });
         DataProvider.Instance().GetRedirectCounts(99, out custom, out redirect, out alias, out cultures, out total);
         Assert.Equal(0, total + custom);
 

@@ -24,7 +24,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             List<string> aliases = new List<string>();
 
             string sql = this.GetFullyQualifiedName("GetCustomAliasesForTabs");
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, CommandType.StoredProcedure, sql);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, CommandType.StoredProcedure, sql);
             while (rdr.Read())
             {
                 string alias = (string)rdr["httpAlias"];

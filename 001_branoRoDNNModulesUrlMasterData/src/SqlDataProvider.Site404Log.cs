@@ -50,7 +50,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             parms[3] = new SqlParameter("@pageNum", paging.PageNumber);
             parms[4] = new SqlParameter("@pageSize", paging.PageSize);
 
-            SqlDataReader rdr = SqlHelper.ExecuteReader(_connectionString, CommandType.StoredProcedure, spName, parms);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(_connectionString, CommandType.StoredProcedure, spName, parms);
             Site404LogInfoCol site404Logs = new Site404LogInfoCol();
             int rowNumber = 0;
             while (rdr.Read())

@@ -18,7 +18,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
         {
             string sql = this.GetFullyQualifiedName("GetTabRedirectsForTab");
             // The first result set has the tab's redirects and the second has its alias skins.
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, tabId);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, tabId);
 
             TabController tabController = new TabController();
             TabInfo tab = tabController.GetTab(tabId);
@@ -64,7 +64,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             // Reads four result sets in order: tabs, redirects, custom aliases, alias skins. The
             // order of the reads below must match what the procedure returns.
             string sql = this.GetFullyQualifiedName("GetTabsAndRedirects");
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId, includeAdminTabs, includeHostTabs);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId, includeAdminTabs, includeHostTabs);
 
             Dictionary<int, TabInfoEx> tabs = new Dictionary<int, TabInfoEx>();
             while (rdr.Read())

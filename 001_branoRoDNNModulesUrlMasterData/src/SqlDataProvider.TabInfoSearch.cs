@@ -16,7 +16,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             // The search text is passed to the procedure as it is; the matching rules are in the
             // procedure.
             string sql = this.GetFullyQualifiedName("SearchTabs");
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId, searchString);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId, searchString);
 
             ArrayList tabs = CBO.FillCollection(rdr, typeof(TabInfo));
             

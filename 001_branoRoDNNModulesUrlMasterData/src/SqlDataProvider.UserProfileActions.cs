@@ -17,7 +17,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
         public override Dictionary<int, UserProfileAction> GetUserProfileActions(int portalId)
         {
             string sql = this.GetFullyQualifiedName("GetUserProfileActions");
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId);
 
             Dictionary<int, UserProfileAction> userActionList = new Dictionary<int, UserProfileAction>();
             UserProfileActionSql.Fill(rdr, userActionList);
@@ -56,7 +56,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             // names are sent so the procedure can match either one.
             string tempDisplayName = displayName.Replace(spaceReplacement, " ");
 
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId, displayName, tempDisplayName);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, portalId, displayName, tempDisplayName);
 
             // Returns -1 when no user matches.
             int userId = -1;
@@ -78,7 +78,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
         public override string GetUsernameForUser(int userId, string spaceReplacement, out bool canBeUsedForUrl)
         {
             string sql = this.GetFullyQualifiedName("GetUsernameForUser");
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, userId, spaceReplacement);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, userId, spaceReplacement);
             string username = null;
 
             string hasPageDuplicate = "Duplicate";
@@ -105,7 +105,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
         public override string GetDisplayNameForUser(int userId, string spaceReplacement, out bool canBeUsedForUrl)
         {
             string sql = this.GetFullyQualifiedName("GetDisplayNameForUser");
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, userId, spaceReplacement);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, userId, spaceReplacement);
             string displayName = null;
 
             string canUseAsUrl = "Duplicate";
@@ -139,7 +139,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             // are sent.
             string tempUsername = username.Replace(spaceReplacement, " ");
 
-            SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, username, tempUsername);
+            using SqlDataReader rdr = SqlHelper.ExecuteReader(this._connectionString, sql, username, tempUsername);
 
             int userId = -1;
             if (rdr.Read())

@@ -132,7 +132,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
         public override int Save(TabAliasSkinInfoCol tabAliasSkins)
         {
             int retVal = -1;
-            SqlConnection connection = new SqlConnection(_connectionString);
+            using SqlConnection connection = new SqlConnection(_connectionString);
             if (tabAliasSkins != null && tabAliasSkins.Count > 0)
             {
                 connection.Open();
@@ -181,10 +181,10 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             cultureCodeCount = 0;
             totalCount = 0;
 
-            // A status of '200' is counted as a redirect address and any other status as a custom
-            // address.
-            string sqlStatement = "select Coalesce(sum(case when HttpStatus = '200' then 1 else 0 end),0) as RedirectUrlCount "
-				+ ", Coalesce(sum(case when HttpStatus <> '200' then 1 else 0 end),0) as CustomUrlCount "
+            // A status of '200' is counted as a custom address, served in place, and any other status
+            // as a redirect address.
+            string sqlStatement = "select Coalesce(sum(case when HttpStatus <> '200' then 1 else 0 end),0) as RedirectUrlCount "
+				+ ", Coalesce(sum(case when HttpStatus = '200' then 1 else 0 end),0) as CustomUrlCount "
 				+ ", Coalesce(sum(case when Coalesce(PortalALiasUsage, 0) > 0 then 1 else 0 end),0) as CustomAliasCount "
 				+ ", count(*) as TotalCount "
 				+ ", count(distinct tr.cultureCode) as CultureCodeCount "
@@ -195,7 +195,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
 
             // Runs through the core data provider, which replaces the {objectQualifier} token in
             // the joined table name.
-            IDataReader rdr = DotNetNuke.Data.DataProvider.Instance().ExecuteSQL(sqlStatement);
+            using IDataReader rdr = DotNetNuke.Data.DataProvider.Instance().ExecuteSQL(sqlStatement);
             if (rdr != null && rdr.Read())
             {
                 redirectUrlCount = (int)rdr["RedirectUrlCount"];
@@ -439,7 +439,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
         // The sqldatetime datatype in SQL server only supports between 1/1/1753 and 31/12/9999. 
         internal static DateTime SafeSqlDate(DateTime dateTime)
         {
-            if (dateTime < DateTime.Parse("1753-02-01"))
+            if (dateTime < DateTime.Parse("1753-01-01"))
             {
                 dateTime = DateTime.Parse("1900-01-01");
             }

@@ -37,15 +37,14 @@ namespace Tormelio.DNN.Modules.LiveTabs
         #region Public Methods
 
         /// <summary>
-        /// Any failure, including malformed XML, is logged and returns an empty LiveTabs. Saving
-        /// that object back replaces the stored layout.
+        /// A database error is thrown to the caller. A failure to read the stored XML is logged and
+        /// returns an empty LiveTabs; saving that object back replaces the stored layout.
         /// </summary>
         public LiveTabs GetModule(int ModuleId)
         {
+            string res = GetLiveTabsByModuleId(ModuleId);
             try
             {
-
-                string res = GetLiveTabsByModuleId(ModuleId);
                 if (!String.IsNullOrEmpty(res))
                 {
                     XmlSerializer ser = new XmlSerializer(new LiveTabs().GetType());
@@ -90,7 +89,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
             ser.Serialize((TextWriter)writer, livetabs);
 
             string res = GetLiveTabsByModuleId(ModuleId);
-            if (String.IsNullOrEmpty(res))
+            if (res == null)
             {
                 InsertLiveTabsByModuleId(ModuleId, sb.ToString());
             }
@@ -107,7 +106,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
         public void WriteModule(int ModuleId, String SerializedData)
         {
             string res = GetLiveTabsByModuleId(ModuleId);
-            if (String.IsNullOrEmpty(res))
+            if (res == null)
             {
                 InsertLiveTabsByModuleId(ModuleId, SerializedData);
             }
@@ -124,7 +123,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
 
         /// <summary>
         /// A SQL NULL arrives as DBNull.Value rather than null, and ToString turns it into "".
-        /// Callers treat "" and null the same through IsNullOrEmpty.
+        /// So null means no row, which WriteModule inserts; a row with no data is updated.
         /// </summary>
         private string GetLiveTabsByModuleId(int ModuleId)
         {

@@ -56,7 +56,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
                     cbUseDNNJquery.Checked = false;
                 }
                 // Only versions of DNN 5.0 support the DNN jQuery API
-                if (int.Parse(PortalSettings.Version.Replace(".", "").Replace("-", "")) >= 500)
+                if (int.Parse(PortalSettings.Version.Split('.')[0]) >= 5)
                 {
                     cbUseDNNJquery.Visible = true;
                     lUseDNNJquery.Visible = true;
@@ -89,14 +89,15 @@ namespace Tormelio.DNN.Modules.LiveTabs
                     objModules.UpdateModuleSetting(ModuleId, "UseDNNJquery", "FALSE");
                 }
             }
-            catch
+            catch (Exception exc)
             {
+                Exceptions.ProcessModuleLoadException(this, exc);
             }
         }
 
         protected void cbImportCSSTabs_CheckedChanged(object sender, System.EventArgs e)
         {
-            panImportCSSTabs.Visible = true;
+            panImportCSSTabs.Visible = cbImportCSSTabs.Checked;
         }
 
         /// <summary>
@@ -233,9 +234,11 @@ namespace Tormelio.DNN.Modules.LiveTabs
             RoleController objRoles = new RoleController();
 
             // map permission of "All Users"
-            objPermissions.Add("-2");
+            if (CSSTab.Permissions.Contains("All Users"))
+                objPermissions.Add("-2");
             // map permission of "Unauthenticated Users"
-            objPermissions.Add("0");
+            if (CSSTab.Permissions.Contains("Unauthenticated Users"))
+                objPermissions.Add("-1");
 
             // check Roles
             foreach (string sRoleName in CSSTab.Permissions)

@@ -221,7 +221,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
             // LiveTabs instances from being read here.
             if (Request.QueryString["LiveTabId"] != null && Request.QueryString["LiveTabId"].StartsWith(this.ModuleId.ToString()))
             {
-                indexToOpen = int.Parse(Request.QueryString["LiveTabId"].Replace(this.ModuleId.ToString(), ""));
+                indexToOpen = int.Parse(Request.QueryString["LiveTabId"].Substring(this.ModuleId.ToString().Length));
             }
             else if (Request.Cookies["LiveTabsWrapper" + this.ModuleId.ToString()] != null && livetabs.Persistence)
             {
@@ -239,12 +239,14 @@ namespace Tormelio.DNN.Modules.LiveTabs
                 // string.
                 if (controlId.StartsWith("LiveTabsContent" + this.ModuleId))
                 {
-                    indexToOpen = int.Parse(GetPostBackControlId().Replace("LiveTabsContent" + this.ModuleId, ""));
+                    indexToOpen = int.Parse(GetPostBackControlId().Substring(("LiveTabsContent" + this.ModuleId).Length));
                 }
             }
 
 
-            if (indexToOpen != -1)
+            // An id that is no tab of this instance (a link or postback meant for another instance whose
+            // module id begins with this one) opens nothing here.
+            if (indexToOpen != -1 && livetabs.GetTab(indexToOpen) != null)
             {
                 // A tab id is converted to its position among the visible tabs, because jQuery UI
                 // selects tabs by index.
@@ -379,9 +381,9 @@ namespace Tormelio.DNN.Modules.LiveTabs
                 string trackEvent = " jQuery('#LiveTabsWrapper" + this.ModuleId + "').bind('tabsshow', function(event, ui) { try {if (typeof (pageTracker) != 'undefined') {pageTracker._trackEvent('" + livetabs.TrackCategory + "', '" + RenderTokens(livetabs.TrackAction, null) + "', LTGA" + this.ModuleId + "[ui.index]); }else if (typeof(_gaq) != 'undefined') {_gaq.push(['" + livetabs.TrackCategory + "', '" + RenderTokens(livetabs.TrackAction, null) + "', LTGA" + this.ModuleId + "[ui.index]]); }else if(" + this.UserInfo.IsSuperUser.ToString().ToLower() + "){alert('Live Tabs: Google Analytics Code not found');}}catch(e){} });";
 
                 //register
-                if (!Page.ClientScript.IsStartupScriptRegistered("LiveTabsAnalytics"))
+                if (!Page.ClientScript.IsStartupScriptRegistered("LiveTabsAnalytics" + this.ModuleId))
                 {
-                    Page.ClientScript.RegisterStartupScript(this.GetType(), "LiveTabsAnalytics", packer.Pack(array) + trackEvent, true);
+                    Page.ClientScript.RegisterStartupScript(this.GetType(), "LiveTabsAnalytics" + this.ModuleId, packer.Pack(array) + trackEvent, true);
                 }
 
             }
