@@ -47,7 +47,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
             {
                 if (!String.IsNullOrEmpty(res))
                 {
-                    XmlSerializer ser = new XmlSerializer(new LiveTabs().GetType());
+                    XmlSerializer ser = new XmlSerializer(typeof(LiveTabs));
                     StringReader reader = new StringReader(res);
 
                     XmlReaderSettings settings = new XmlReaderSettings();
@@ -55,9 +55,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
                     // entities or files.
                     settings.DtdProcessing = DtdProcessing.Ignore;
                     settings.XmlResolver = null;
-                    object o = ser.Deserialize(XmlReader.Create(reader, settings));
-                    LiveTabs x = (LiveTabs)o;
-                    return x;
+                    return (LiveTabs)ser.Deserialize(XmlReader.Create(reader, settings));
                 }
                 else
                 {
@@ -86,7 +84,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
             XmlSerializer ser = new XmlSerializer(livetabs.GetType());
             StringBuilder sb = new StringBuilder();
             StringWriter writer = new StringWriter(sb);
-            ser.Serialize((TextWriter)writer, livetabs);
+            ser.Serialize(writer, livetabs);
 
             string res = GetLiveTabsByModuleId(ModuleId);
             if (res == null)
