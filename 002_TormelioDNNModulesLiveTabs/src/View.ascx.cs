@@ -211,9 +211,9 @@ namespace Tormelio.DNN.Modules.LiveTabs
         /// </summary>
         private void InitializeJS()
         {
-            int cookieIndexToShow = -1;
+            int indexToShow = -1;
 
-            int indexToOpen = -1;
+            int tabIdToOpen = -1;
 
 
             // The LiveTabId query value is the module id followed by the tab id. For example, with
@@ -221,13 +221,13 @@ namespace Tormelio.DNN.Modules.LiveTabs
             // LiveTabs instances from being read here.
             if (Request.QueryString["LiveTabId"] != null && Request.QueryString["LiveTabId"].StartsWith(this.ModuleId.ToString()))
             {
-                indexToOpen = int.Parse(Request.QueryString["LiveTabId"].Substring(this.ModuleId.ToString().Length));
+                tabIdToOpen = int.Parse(Request.QueryString["LiveTabId"].Substring(this.ModuleId.ToString().Length));
             }
             else if (Request.Cookies["LiveTabsWrapper" + this.ModuleId.ToString()] != null && livetabs.Persistence)
             {
                 // The cookie holds a visible-tab index, not a tab id. The query string takes
                 // precedence over it.
-                cookieIndexToShow = int.Parse(Request.Cookies["LiveTabsWrapper" + this.ModuleId.ToString()].Value);
+                indexToShow = int.Parse(Request.Cookies["LiveTabsWrapper" + this.ModuleId.ToString()].Value);
             }
 
             string controlId = GetPostBackControlId();
@@ -239,29 +239,29 @@ namespace Tormelio.DNN.Modules.LiveTabs
                 // string.
                 if (controlId.StartsWith("LiveTabsContent" + this.ModuleId))
                 {
-                    indexToOpen = int.Parse(GetPostBackControlId().Substring(("LiveTabsContent" + this.ModuleId).Length));
+                    tabIdToOpen = int.Parse(GetPostBackControlId().Substring(("LiveTabsContent" + this.ModuleId).Length));
                 }
             }
 
 
             // An id that is no tab of this instance (a link or postback meant for another instance whose
             // module id begins with this one) opens nothing here.
-            if (indexToOpen != -1 && livetabs.GetTab(indexToOpen) != null)
+            if (tabIdToOpen != -1 && livetabs.GetTab(tabIdToOpen) != null)
             {
                 // A tab id is converted to its position among the visible tabs, because jQuery UI
                 // selects tabs by index.
-                cookieIndexToShow = livetabs.GetVisibleTabIndex(indexToOpen);
+                indexToShow = livetabs.GetVisibleTabIndex(tabIdToOpen);
                 // The tab to be opened must render its real content, because the placeholder image
                 // would stay put with no further postback.
-                livetabs.GetTab(indexToOpen).LoadOnDemand = false; //load on demand causes issues on static link fallback
+                livetabs.GetTab(tabIdToOpen).LoadOnDemand = false; //load on demand causes issues on static link fallback
             }
             else
             {
                 // A cookie index beyond the visible tab count is ignored, and the first visible
                 // tab gets loaded eagerly instead.
-                if (cookieIndexToShow != -1 && livetabs.GetVisibleTabs().Count > cookieIndexToShow)
+                if (indexToShow != -1 && livetabs.GetVisibleTabs().Count > indexToShow)
                 {
-                    livetabs.GetVisibleTabs()[cookieIndexToShow].LoadOnDemand = false;
+                    livetabs.GetVisibleTabs()[indexToShow].LoadOnDemand = false;
                 }
                 else if (livetabs.GetVisibleTabs().Count > 0)
                 {
@@ -278,9 +278,9 @@ namespace Tormelio.DNN.Modules.LiveTabs
             jsInit += "{";
 
 
-            if (cookieIndexToShow > -1) //if index should be changed to a certain number
+            if (indexToShow > -1) //if index should be changed to a certain number
             {
-                jsInit += "selected:" + cookieIndexToShow + ",";
+                jsInit += "selected:" + indexToShow + ",";
             }
 
 
