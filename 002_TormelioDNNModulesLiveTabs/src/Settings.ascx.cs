@@ -44,7 +44,7 @@ namespace Tormelio.DNN.Modules.LiveTabs
         public override void LoadSettings()
         {
             // Load settings for edit page
-            if ((!Page.IsPostBack))
+            if (!Page.IsPostBack)
             {
                 // UseDNNJquery
                 if ((ModuleSettings["UseDNNJquery"] != null) && (ModuleSettings["UseDNNJquery"].ToString().ToUpper() == "TRUE"))
