@@ -24,7 +24,7 @@ namespace branoRo.DNN.Modules.UrlMaster.Data
             parms = parmsList.ToArray();
 
             // Nothing is written when the log entry is not dirty.
-            int retVal = Save(logEntry, spName, parms, Site404LogInfoSql.GetOutputParameterNames(logEntry));
+            Save(logEntry, spName, parms, Site404LogInfoSql.GetOutputParameterNames(logEntry));
         }
 
         public override Site404LogInfoCol GetSite404LogsForPortal(int portalId, DateTime startDateTime, DateTime endDateTime, ref PagingInfo paging)
